@@ -28,6 +28,19 @@ public class PileTests
         entry.Prefab.transform.Find("MorePiles_visual").Find(material).GetComponent<MeshFilter>().sharedMesh;
 
     [Fact]
+    public void StartBuildsEveryPileAndSkipsAMissingItem()
+    {
+        VanillaWorld.Create(Items.Where(item => item != "Sap"));
+        var plugin = new GameObject("BepInEx").AddComponent<MorePilesPlugin>();
+        VanillaWorld.Start();
+        VanillaWorld.Start();
+        Assert.Equal(116, plugin.Piles.Count);
+        Assert.Equal(58, PieceManager.Instance.GetPieceTable("Hammer").m_pieces.Count);
+        Assert.DoesNotContain(plugin.Piles, entry => entry.Definition.Item == "Sap");
+        Assert.All(plugin.Piles.Where(entry => entry.Definition.FlatTop), entry => Assert.Same(entry.Prefab, PrefabManager.Instance.GetPrefab(entry.Definition.PrefabName)));
+    }
+
+    [Fact]
     public void NormalPileIsAHammerPieceOf50Items()
     {
         PileEntry entry = Build("Carrot");
