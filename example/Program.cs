@@ -12,8 +12,7 @@ VanillaWorld.Start();
 
 var morePiles = PieceManager.Instance.AddPieceCategory("More Piles");
 var hammer = PieceManager.Instance.GetPieceTable("Hammer").m_pieces;
-var shown = PileDefinitions.All.ToDictionary(d => d.PrefabName, d => 0);
-foreach (var entry in plugin.Piles) shown[entry.Definition.PrefabName] = entry.VisibleItems;
+var shown = plugin.Piles.ToDictionary(entry => entry.Definition.PrefabName, entry => entry.VisibleItems);
 foreach (GameObject prefab in hammer)
 {
     Piece piece = prefab.GetComponent<Piece>();

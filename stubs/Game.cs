@@ -126,9 +126,10 @@ public static class VanillaWorld
     {
         var item = new GameObject(name);
         var drop = item.AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+        string token = "item_" + name.ToLowerInvariant();
+        drop.m_itemData.m_shared.m_name = "$" + token;
         drop.m_itemData.m_shared.m_icons = [new Sprite { name = name }];
-        Localization.instance.Words["item_" + name.ToLowerInvariant()] = name;
+        Localization.instance.Words[token] = name;
         Model(item, "model", new Vector3(.1f, .08f, .2f), name + "_mat");
         return item;
     }

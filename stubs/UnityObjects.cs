@@ -70,7 +70,7 @@ namespace UnityEngine
         internal override void Destroy()
         {
             base.Destroy();
-            foreach (Transform child in transform.Cast<Transform>().ToArray()) child.gameObject.Destroy();
+            foreach (Transform child in transform) child.gameObject.Destroy();
             foreach (Component component in components.ToArray()) component.Destroy();
             transform.Detach();
         }
