@@ -35,7 +35,8 @@ namespace MorePiles
                 throw new InvalidOperationException("No usable item mesh: " + source.name + "; " +
                     string.Join("; ", renderers.Select(r => r.GetType().Name + ":" + r.name + " parent=" +
                         (r.transform.parent ? r.transform.parent.name : "root") + " active=" + r.gameObject.activeSelf +
-                        " mesh=" + (r.GetComponent<MeshFilter>() ? r.GetComponent<MeshFilter>().sharedMesh.name : "none"))));
+                        " mesh=" + (r.GetComponent<MeshFilter>() && r.GetComponent<MeshFilter>().sharedMesh
+                            ? r.GetComponent<MeshFilter>().sharedMesh.name : "none"))));
             }
 
             var b = PartBounds(parts);
