@@ -40,17 +40,17 @@ namespace MorePiles
             }
 
             var b = PartBounds(parts);
-            Quaternion readingOrientation = Quaternion.identity;
+            Quaternion orientation = Quaternion.identity;
             if (style is PileStyle.Meat or PileStyle.Greens &&
                 b.size.y > Mathf.Max(b.size.x, b.size.z))
-                readingOrientation = Quaternion.Euler(90, 0, 0);
-            if (style == PileStyle.Mushrooms) readingOrientation = Quaternion.Euler(70, 0, 0);
+                orientation = Quaternion.Euler(90, 0, 0);
+            if (style == PileStyle.Mushrooms) orientation = Quaternion.Euler(70, 0, 0);
             // A flat bundle lays its longest axis along Z. A tall Y axis is tipped into Z, and a
             // long X axis is turned into Z.
             if (flatTop && style == PileStyle.Bundle)
-                readingOrientation = b.size.y >= Mathf.Max(b.size.x, b.size.z) ? Quaternion.Euler(90, 0, 0) :
+                orientation = b.size.y >= Mathf.Max(b.size.x, b.size.z) ? Quaternion.Euler(90, 0, 0) :
                     b.size.x > b.size.z ? Quaternion.Euler(0, 90, 0) : Quaternion.identity;
-            parts = TransformParts(parts, Matrix4x4.Rotate(readingOrientation));
+            parts = TransformParts(parts, Matrix4x4.Rotate(orientation));
 
             // The bounds must be measured again, because rotation changes the box.
             b = PartBounds(parts);
@@ -69,10 +69,10 @@ namespace MorePiles
             };
             // The longest side is scaled to targetSize. For example, a 0.8 item with target 0.4
             // gets 0.5. The 0.01 floor avoids dividing by zero on a flat or empty mesh.
-            float carrotScale = targetSize / Mathf.Max(0.01f, dimension);
+            float scale = targetSize / Mathf.Max(0.01f, dimension);
             // The translate is applied first, so the item is centred on the origin before scaling.
             // Placements then offset by extents to set it on the ground.
-            Matrix4x4 correction = Matrix4x4.Scale(Vector3.one * carrotScale) *
+            Matrix4x4 correction = Matrix4x4.Scale(Vector3.one * scale) *
                                    Matrix4x4.Translate(-b.center);
             parts = TransformParts(parts, correction);
             Bounds itemBounds = PartBounds(parts);
@@ -151,7 +151,7 @@ namespace MorePiles
             Transform root = attach ? attach : source.transform;
             var parts = new List<Part>();
             var lodGroup = source.GetComponentInChildren<LODGroup>();
-            var lodNodes = useLod && lodGroup && lodGroup.GetLODs().Length > 0
+            var lodRenderers = useLod && lodGroup && lodGroup.GetLODs().Length > 0
                 ? new HashSet<Renderer>(lodGroup.GetLODs()[0].renderers)
                 : null;
             foreach (var r in root.GetComponentsInChildren<Renderer>(true))
@@ -159,7 +159,7 @@ namespace MorePiles
                 if (r is ParticleSystemRenderer ||
                     !ActiveBelow(r.transform, root)) continue;
                 // LOD 0 filtering applies only when there is no "attach" child.
-                if (!attach && lodNodes != null && !lodNodes.Contains(r)) continue;
+                if (!attach && lodRenderers != null && !lodRenderers.Contains(r)) continue;
                 Mesh mesh = null;
                 if (r is MeshRenderer)
                 {
@@ -269,14 +269,14 @@ namespace MorePiles
                         ? Mathf.Clamp(bounds.size.y * .6f, .025f, .15f)
                     : Mathf.Clamp(bounds.size.y * .6f, .07f, .15f);
             float y0 = (tray ? .075f : .01f) + bounds.extents.y;
-            for (int z = 0; z < rings.Length; z++)
-                for (int i = 0; i < rings[z]; i++)
+            for (int ring = 0; ring < rings.Length; ring++)
+                for (int i = 0; i < rings[ring]; i++)
                 {
-                    float angle = i * 2.3999631f + z * .8f;
+                    float angle = i * 2.3999631f + ring * .8f;
                     // Each ring above shrinks by 31% of the base radius, so ring 2 spans 0.38 of
                     // it. The sqrt spreads the items evenly by area.
-                    float radius = radiusBase * (1 - z * .31f) * Mathf.Sqrt((i + .3f) / rings[z]);
-                    var pos = new Vector3(Mathf.Cos(angle) * radius + Noise(.012f), y0 + z * ringGap + Noise(.008f),
+                    float radius = radiusBase * (1 - ring * .31f) * Mathf.Sqrt((i + .3f) / rings[ring]);
+                    var pos = new Vector3(Mathf.Cos(angle) * radius + Noise(.012f), y0 + ring * ringGap + Noise(.008f),
                         Mathf.Sin(angle) * radius + Noise(.012f));
                     if (style is PileStyle.Meat or PileStyle.Seeds)
                         pos.z *= .75f;
@@ -318,7 +318,7 @@ namespace MorePiles
                 style == PileStyle.Seeds ? .045f : style == PileStyle.Greens ? .05f : .06f, .18f);
             var rotations = new Quaternion[count];
             var scales = new float[count];
-            var verticalExtents = new float[count];
+            var heights = new float[count];
             for (int i = 0; i < count; i++)
             {
                 float noise = multilayered ? item == "Carrot" ? 7f : 20f : 4f;
@@ -329,7 +329,7 @@ namespace MorePiles
                 // The full height of the rotated item box is twice the dot of the rotation's Y row
                 // with the extents, times the scale. With no rotation this is 2 * extents.y *
                 // scale, so y can rest each item's underside on its layer.
-                verticalExtents[i] = 2f * scales[i] *
+                heights[i] = 2f * scales[i] *
                     (Mathf.Abs(r.m10) * bounds.extents.x +
                      Mathf.Abs(r.m11) * bounds.extents.y +
                      Mathf.Abs(r.m12) * bounds.extents.z);
@@ -338,20 +338,20 @@ namespace MorePiles
             for (int i = 0; i < count; i++)
             {
                 int layer = i / perLayer;
-                int horizontalLayer = i % perLayer;
-                int depthLayer = horizontalLayer / columns;
+                int indexInLayer = i % perLayer;
+                int row = indexInLayer / columns;
                 // On multilayer stacks the first and last rows are narrowed to 78% of the length,
                 // which rounds the corners.
-                float closeCorner = multilayered && (depthLayer == 0 || depthLayer == rows - 1) ? .78f : 1f;
+                float cornerNarrowing = multilayered && (row == 0 || row == rows - 1) ? .78f : 1f;
                 // Shifting alternate rows and layers by ±0.2 of a column staggers items like
                 // brickwork, so upper items sit in the gaps below.
-                float lateral = ((horizontalLayer % columns +
-                    ((depthLayer + layer) % 2 == 0 ? .2f : -.2f)) /
-                    (columns - 1f) - .5f) * length * closeCorner +
+                float lateral = ((indexInLayer % columns +
+                    ((row + layer) % 2 == 0 ? .2f : -.2f)) /
+                    (columns - 1f) - .5f) * length * cornerNarrowing +
                     Noise(multilayered ? .038f : .012f);
-                float longitudinal = ((float)depthLayer / (rows - 1) - .5f) * width +
+                float longitudinal = ((float)row / (rows - 1) - .5f) * width +
                     Noise(multilayered ? .035f : .012f);
-                float y = (tray ? .065f : .01f) + verticalExtents[i] * .5f + layer * flatItemHeight +
+                float y = (tray ? .065f : .01f) + heights[i] * .5f + layer * flatItemHeight +
                     Noise(multilayered ? .015f : .004f);
                 if (multilayered)
                 {
