@@ -59,7 +59,7 @@ namespace MorePiles
 
                 Piece piece = root.GetComponent<Piece>();
                 piece.m_name = drop.m_itemData.m_shared.m_name + (definition.FlatTop ? " flat pile" : " pile");
-                piece.m_description = $"Stores 50 {drop.m_itemData.m_shared.m_name}. Dismantle with the hammer to recover them.";
+                piece.m_description = $"Stores {PileDefinition.Capacity} {drop.m_itemData.m_shared.m_name}. Dismantle with the hammer to recover them.";
                 piece.m_icon = drop.m_itemData.GetIcon(); piece.m_enabled = true;
                 piece.m_category = Piece.PieceCategory.Misc;
                 piece.m_usage = Piece.UsageTagFlags.CreativeNoCost | Piece.UsageTagFlags.Storage | Piece.UsageTagFlags.ModAny;
@@ -71,9 +71,8 @@ namespace MorePiles
                 // give 0.7, and bounds 1.5 high give 1.
                 piece.m_allowedInDungeons = piece.m_allowedInDeepSnow = true; piece.m_returnResourceHeightOffset = Mathf.Min(bounds.size.y + 0.2f, 1f);
                 piece.m_destroyedLootPrefab = null;
-                // 50 matches PileDefinition.Capacity. Because m_recover is set, dismantling gives
-                // back the full stack and any tray wood.
-                var resources = new List<Piece.Requirement> { Requirement(drop, 50) };
+                // Because m_recover is set, dismantling gives back the full stack and any tray wood.
+                var resources = new List<Piece.Requirement> { Requirement(drop, PileDefinition.Capacity) };
                 if (definition.HasTray)
                 {
                     ItemDrop tray = PrefabManager.Instance.GetPrefab("Wood").GetComponent<ItemDrop>();
